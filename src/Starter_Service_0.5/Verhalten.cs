@@ -122,7 +122,7 @@ namespace JalnoVia
                     }
                     try
                     {
-                        File.Delete(exchange_singular + "\\" + task);
+                        File.Delete(Path.Combine(exchange_singular, task));
                     }
                     catch (Exception e) { log("Fehler beim Löschen: " + e.ToString()); d = false; }
 
@@ -145,7 +145,7 @@ namespace JalnoVia
 
             try
             {
-                using (StreamReader sr = new StreamReader(exchange_singular + "\\" + path))
+                using (StreamReader sr = new StreamReader(Path.Combine(exchange_singular, path)))
                 {
                     String line;
 
