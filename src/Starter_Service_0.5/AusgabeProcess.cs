@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Threading;
+using System.Threading.Tasks;
 
 namespace JalnoVia
 {
@@ -12,7 +13,7 @@ namespace JalnoVia
     class PipingProcess
     {
         static Thread thread;
-        static Stopwatch sw = new Stopwatch();
+        Stopwatch sw = new Stopwatch(); // je Prozess, sonst setzt der nächste Start das timeout der laufenden zurück
 
         public PipingProcess(Dictionary<string,string> attris)
         {
@@ -37,10 +38,11 @@ namespace JalnoVia
                     sw.Restart();
 
                     int timeout = int.Parse(attris["timeout"]);
+                    Task<string> zeile = p.StandardOutput.ReadLineAsync(); // wartet höchstens bis zum timeout, auch wenn das Programm nichts ausgibt
 
-                    while (!p.StandardOutput.EndOfStream)
+                    while (!zeile.Wait((int)Math.Max(0, timeout - sw.ElapsedMilliseconds)) || zeile.Result != null)
                     {
-                        if (sw.ElapsedMilliseconds > timeout)
+                        if (!zeile.IsCompleted || sw.ElapsedMilliseconds > timeout)
                         {
                             Verhalten.log("          Piping-Fehler: timeout bei " + attris["exe"]);
                             try { p.Kill(); } catch (Exception) { }
@@ -48,7 +50,8 @@ namespace JalnoVia
                             break;
                         }
                         using (var writer = new StreamWriter(attris["output"], true))
-                            writer.WriteLine(p.StandardOutput.ReadLine());
+                            writer.WriteLine(zeile.Result);
+                        zeile = p.StandardOutput.ReadLineAsync();
                     }
 
                 } catch (Exception e) { Verhalten.log("          Piping-Fehler: " + e.ToString()); }

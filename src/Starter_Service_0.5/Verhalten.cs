@@ -16,6 +16,7 @@ namespace JalnoVia
 
         public static string exchange_singular;
         public static bool _continue = true;
+        static object log_lock = new object(); // Kreislauf und Piping-Threads schreiben in dasselbe log
 
         /*Initialisiert das Programm, sucht das Austauschverzeichnis; Beim Studioweg suchen, dann beim Real-Weg, wenn kein Studio vorhanden. 
          * Messages werden tiefer geloggt
@@ -93,9 +94,9 @@ namespace JalnoVia
 
                                 File.Create(attris["output"]).Close(); //erstelle nach möglichkeit sicher die Datei neu (überschreiben)
                                 new PipingProcess(attris);
+                                log("Process wurde gestartet (piping).");
                             }
-                            catch (Exception e) { log("Fehler beim Start des Prozesses (piping): " + e.ToString()); }
-                            log("Process wurde gestartet (piping).");
+                            catch (Exception e) { log("Fehler beim Start des Prozesses (piping): " + e.ToString()); d = false; }
                         }
                         else
                         {
@@ -110,9 +111,9 @@ namespace JalnoVia
                                 Process myprocess = new Process();
                                 myprocess.StartInfo = process_info;
                                 myprocess.Start();
+                                log("Process wurde gestartet (fire and forget).");
                             }
-                            catch (Exception e) { log("Fehler beim Start des Prozesses (fire and forget): " + e.ToString()); }
-                            log("Process wurde gestartet (fire and forget).");
+                            catch (Exception e) { log("Fehler beim Start des Prozesses (fire and forget): " + e.ToString()); d = false; }
                         }
                     }
                     if (!Program.proceed)
@@ -169,7 +170,7 @@ namespace JalnoVia
             string[] ordnerFiles = Directory.GetFiles(exchange_singular);
 
             List<string> gefiltered = new List<string>();
-            Regex r = new Regex(@"^[0-9]*_[a-zA-Z0-9]*_[0-9]*.txt$"); // verarbeitet nur Files, die das Format "index_station_pid.txt" haben.
+            Regex r = new Regex(@"^[0-9]{1,18}_[a-zA-Z0-9]*_[0-9]{1,18}\.txt$"); // verarbeitet nur Files, die das Format "index_station_pid.txt" haben.
 
             foreach (var file in ordnerFiles)
             {
@@ -192,10 +193,10 @@ namespace JalnoVia
                     string[] partsFirst = ordnerFiles[j].Substring(0, ordnerFiles[j].Length - 4).Split('_');
                     string[] partsSecond = ordnerFiles[j + 1].Substring(0, ordnerFiles[j + 1].Length - 4).Split('_');
 
-                    int indexFirst = int.Parse(partsFirst[0]);
-                    int pidFirst = int.Parse(partsFirst[2]);
-                    int indexSecond = int.Parse(partsSecond[0]);
-                    int pidSecond = int.Parse(partsSecond[2]);
+                    long indexFirst = long.Parse(partsFirst[0]);
+                    long pidFirst = long.Parse(partsFirst[2]);
+                    long indexSecond = long.Parse(partsSecond[0]);
+                    long pidSecond = long.Parse(partsSecond[2]);
 
                     if (indexFirst > indexSecond || indexFirst == indexSecond && pidFirst > pidSecond)
                     {
@@ -239,7 +240,8 @@ namespace JalnoVia
             Console.WriteLine("log: " + txt);
             string par = Directory.GetParent(exchange_singular).ToString();
 
-            using (StreamWriter sw = new StreamWriter(par+"/log.txt", true)) { sw.WriteLine(txt); }
+            lock (log_lock)
+                using (StreamWriter sw = new StreamWriter(par+"/log.txt", true)) { sw.WriteLine(txt); }
         }
 
     }
