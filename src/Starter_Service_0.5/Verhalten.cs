@@ -62,20 +62,20 @@ namespace JalnoVia
         {
             try
             {
-                bool d;
+                bool erfolgreich;
                 string unformatted;
                 Dictionary<string, string> attris;
 
                 foreach (var task in tasks())
                 {
-                    d = true;
+                    erfolgreich = true;
                     log("Verarbeite Datei: " + task);
 
                     attris = zerleg(task, out unformatted);
                     if (attris == null)
                     {
                         log("Datei konnte nicht gelesen werden.");
-                        d = false;
+                        erfolgreich = false;
                     }
                     else
                     {
@@ -84,7 +84,7 @@ namespace JalnoVia
                         if (!(attris.ContainsKey("exe")) || !File.Exists(attris["exe"]))
                         {
                             log("Datei hat nicht das richtige Format.");
-                            d = false;
+                            erfolgreich = false;
                         }
                         else if (attris.ContainsKey("output"))
                         {
@@ -96,7 +96,7 @@ namespace JalnoVia
                                 new PipingProcess(attris);
                                 log("Process wurde gestartet (piping).");
                             }
-                            catch (Exception e) { log("Fehler beim Start des Prozesses (piping): " + e.ToString()); d = false; }
+                            catch (Exception e) { log("Fehler beim Start des Prozesses (piping): " + e.ToString()); erfolgreich = false; }
                         }
                         else
                         {
@@ -113,7 +113,7 @@ namespace JalnoVia
                                 myprocess.Start();
                                 log("Process wurde gestartet (fire and forget).");
                             }
-                            catch (Exception e) { log("Fehler beim Start des Prozesses (fire and forget): " + e.ToString()); d = false; }
+                            catch (Exception e) { log("Fehler beim Start des Prozesses (fire and forget): " + e.ToString()); erfolgreich = false; }
                         }
                     }
                     if (!Program.proceed)
@@ -125,9 +125,9 @@ namespace JalnoVia
                     {
                         File.Delete(Path.Combine(exchange_singular, task));
                     }
-                    catch (Exception e) { log("Fehler beim Löschen: " + e.ToString()); d = false; }
+                    catch (Exception e) { log("Fehler beim Löschen: " + e.ToString()); erfolgreich = false; }
 
-                    if (d)
+                    if (erfolgreich)
                         log("...erfolgreich abgeschlossen.");
                     else
                         log("...es gab probleme bei der Verarbeitung.");
