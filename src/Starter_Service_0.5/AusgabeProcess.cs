@@ -8,7 +8,7 @@ using System.Threading.Tasks;
 namespace JalnoVia
 {
     /*
-     * Nutzt Process und Stopwatch, um ein timeout
+     * Nutzt Process und Stopwatch, um ein timeout einzuhalten
      */
     class PipingProcess
     {
